@@ -22,6 +22,105 @@ public partial class MainWindow : Window
     private static readonly (string Label, int Threshold)[] DeadzoneSteps =
         [("Low  (5%)", 1638), ("Medium  (10%, default)", 3277), ("High  (20%)", 6554)];
 
+    // The named controls of MainWindow.axaml, which InitializeComponent looks up.
+#nullable disable
+    internal global::Avalonia.Controls.Canvas BackgroundLayer;
+    internal global::Avalonia.Controls.Image BackgroundImage;
+    internal global::Avalonia.Controls.Grid HomePage;
+    internal global::Avalonia.Controls.StackPanel TitleWordmark;
+    internal global::Avalonia.Controls.Image LogoImage;
+    internal global::Avalonia.Controls.Button PlayButton;
+    internal global::Avalonia.Controls.Shapes.Path PlayIcon;
+    internal global::Avalonia.Controls.TextBlock PlayLabel;
+    internal global::Avalonia.Controls.Shapes.Ellipse StatusDot;
+    internal global::Avalonia.Controls.TextBlock StatusText;
+    internal global::Avalonia.Controls.Button StatusAction;
+    internal global::Avalonia.Controls.StackPanel ChipsPanel;
+    internal global::Avalonia.Controls.Grid SettingsPage;
+    internal global::Avalonia.Controls.Button TabDisplay;
+    internal global::Avalonia.Controls.Button TabEnhancements;
+    internal global::Avalonia.Controls.Button TabControls;
+    internal global::Avalonia.Controls.Button TabAudio;
+    internal global::Avalonia.Controls.Button TabGameFiles;
+    internal global::Avalonia.Controls.ScrollViewer SettingsScroll;
+    internal global::Avalonia.Controls.StackPanel DisplayTab;
+    internal global::Avalonia.Controls.TextBlock ResolutionHint;
+    internal global::Avalonia.Controls.ComboBox ResolutionBox;
+    internal global::Avalonia.Controls.TextBlock RendererHint;
+    internal global::Avalonia.Controls.ComboBox RendererBox;
+    internal global::Avalonia.Controls.ToggleSwitch FullscreenToggle;
+    internal global::Avalonia.Controls.ToggleSwitch VsyncToggle;
+    internal global::Avalonia.Controls.ComboBox WindowSizeBox;
+    internal global::Avalonia.Controls.ComboBox TextureBox;
+    internal global::Avalonia.Controls.ToggleSwitch AntialiasingToggle;
+    internal global::Avalonia.Controls.ComboBox CrtBox;
+    internal global::Avalonia.Controls.ComboBox ScanlineStrengthBox;
+    internal global::Avalonia.Controls.ToggleSwitch ScanlinesToggle;
+    internal global::Avalonia.Controls.StackPanel EnhancementsTab;
+    internal global::Avalonia.Controls.TextBlock WidescreenHint;
+    internal global::Avalonia.Controls.ToggleSwitch WidescreenToggle;
+    internal global::Avalonia.Controls.ComboBox AspectBox;
+    internal global::Avalonia.Controls.TextBlock SmoothMotionHint;
+    internal global::Avalonia.Controls.ToggleSwitch SmoothMotionToggle;
+    internal global::Avalonia.Controls.ComboBox SmoothRateBox;
+    internal global::Avalonia.Controls.TextBlock SmoothBlendHint;
+    internal global::Avalonia.Controls.ComboBox SmoothBlendBox;
+    internal global::Avalonia.Controls.TextBlock PgxpHint;
+    internal global::Avalonia.Controls.ToggleSwitch PgxpToggle;
+    internal global::Avalonia.Controls.TextBlock CdSpeedHint;
+    internal global::Avalonia.Controls.ComboBox CdSpeedBox;
+    internal global::Avalonia.Controls.ToggleSwitch FastBootToggle;
+    internal global::Avalonia.Controls.TextBlock UnlockAllHint;
+    internal global::Avalonia.Controls.ToggleSwitch UnlockAllToggle;
+    internal global::Avalonia.Controls.Grid ControlsTab;
+    internal global::Avalonia.Controls.Shapes.Ellipse PadsDot;
+    internal global::Avalonia.Controls.TextBlock PadsText;
+    internal global::Avalonia.Controls.TextBlock PadsHint;
+    internal global::Avalonia.Controls.TextBlock PlayerHint1;
+    internal global::Avalonia.Controls.ComboBox PlayerBox1;
+    internal global::Avalonia.Controls.TextBlock PlayerHint2;
+    internal global::Avalonia.Controls.ComboBox PlayerBox2;
+    internal global::Avalonia.Controls.TextBlock PlayerHint3;
+    internal global::Avalonia.Controls.ComboBox PlayerBox3;
+    internal global::Avalonia.Controls.TextBlock PlayerHint4;
+    internal global::Avalonia.Controls.ComboBox PlayerBox4;
+    internal global::Avalonia.Controls.TextBlock MultitapHint;
+    internal global::Avalonia.Controls.TextBlock MultitapWarning;
+    internal global::Avalonia.Controls.ComboBox PadTypeBox;
+    internal global::Avalonia.Controls.ComboBox DeadzoneBox;
+    internal global::Avalonia.Controls.Grid ButtonLayoutGrid;
+    internal global::Avalonia.Controls.TextBlock MoveHint;
+    internal global::Avalonia.Controls.Button EditInputIniButton;
+    internal global::Avalonia.Controls.Button EditKeybindsButton;
+    internal global::Avalonia.Controls.StackPanel AudioTab;
+    internal global::Avalonia.Controls.ToggleSwitch SpuHqToggle;
+    internal global::Avalonia.Controls.ComboBox FrequencyBox;
+    internal global::Avalonia.Controls.StackPanel GameFilesTab;
+    internal global::Avalonia.Controls.TextBlock DiscText;
+    internal global::Avalonia.Controls.TextBlock DiscStatusText;
+    internal global::Avalonia.Controls.Button ChooseDiscButton;
+    internal global::Avalonia.Controls.TextBlock GameFolderText;
+    internal global::Avalonia.Controls.Button OpenGameFolderButton;
+    internal global::Avalonia.Controls.Button OpenInputIniButton;
+    internal global::Avalonia.Controls.Button OpenKeybindsButton;
+    internal global::Avalonia.Controls.TextBlock LogsFolderText;
+    internal global::Avalonia.Controls.Button OpenLogsButton;
+    internal global::Avalonia.Controls.TextBlock SettingsWarning;
+    internal global::Avalonia.Controls.Button CancelSettingsButton;
+    internal global::Avalonia.Controls.Button SaveSettingsButton;
+    internal global::Avalonia.Controls.Grid AboutPage;
+    internal global::Avalonia.Controls.TextBlock VersionText;
+    internal global::Avalonia.Controls.Button NavPlay;
+    internal global::Avalonia.Controls.Button NavSettings;
+    internal global::Avalonia.Controls.Button NavControls;
+    internal global::Avalonia.Controls.Button NavGameFiles;
+    internal global::Avalonia.Controls.Button NavLogs;
+    internal global::Avalonia.Controls.Button NavAbout;
+    internal global::Avalonia.Controls.Grid TitleBar;
+    internal global::Avalonia.Controls.Button MinimizeButton;
+    internal global::Avalonia.Controls.Button CloseButton;
+#nullable restore
+
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
     public void InitializeComponent([global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Style", "IDE0060:Remove unused parameter", Justification = "Generated by Avalonia")] bool loadXaml = true) {
@@ -125,6 +224,13 @@ public partial class MainWindow : Window
             MinimizeButton = nameScope?.Find<global::Avalonia.Controls.Button>("MinimizeButton");
             CloseButton = nameScope?.Find<global::Avalonia.Controls.Button>("CloseButton");
         }
+
+    /// <summary>The mod catalog and state that RefreshChips reads the chips from.</summary>
+    private struct ModContext
+    {
+        public ModCatalog catalog;
+        public ModState mods;
+    }
 
     private static bool IsFeatureEnabled(string package, string feature, ref ModContext context)
     {

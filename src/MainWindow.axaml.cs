@@ -274,6 +274,8 @@ public partial class MainWindow : Window
             var root = LauncherMods.ModsRoot(_gameExe);
             var catalog = ModCatalog.Scan(root);
             var state = ModState.Load(root);
+            var context = new ModContext { catalog = catalog, mods = state };
+            bool on(string package, string feature) => IsFeatureEnabled(package, feature, ref context);
             if (on("lorvavex.cheat.unlock-all", "unlock-all")) chips.Add("Unlock all");
             if (on("lorvavex.enhancement.widescreen", "widescreen"))
             {
@@ -338,10 +340,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Index 0 is "auto", 1 is "keyboard", and 2 upward maps to "pad" + (index − 1): index 2 gives
-    /// pad1, index 5 gives pad4.
+    /// Each player box's Tag: auto, gamepad, keyboard or none. A box with nothing selected gives the
+    /// choice stored in launcher.json.
     /// </summary>
-    private string[] ChosenControllers() => PlayerBoxes.Select(box => box.SelectedIndex is 1 ? "keyboard" : box.SelectedIndex is >= 2 and var slot ? "pad" + (slot - 1) : "auto").ToArray();
+    private string[] ChosenControllers() => PlayerBoxes.Select(SelectedDevice).ToArray();
 
     private void UpdateControllerPanel()
     {

@@ -68,3 +68,10 @@ public sealed class LauncherState
         if (DiscChecks.Count > 6) DiscChecks.RemoveRange(6, DiscChecks.Count - 6);
     }
 }
+
+/// <summary>launcher.json's serializer, generated at build time.</summary>
+[System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented = true)]
+[System.Text.Json.Serialization.JsonSerializable(typeof(LauncherState))]
+public sealed partial class LauncherJson : System.Text.Json.Serialization.JsonSerializerContext
+{
+}

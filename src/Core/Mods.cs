@@ -122,7 +122,7 @@ public sealed class ModState
     public bool HasChanges => _changed;
     private bool _changed;
 
-    public void Set(ModPackage package, string featureId, bool enabled, IReadOnlyDictionary<string, string>? values = null)
+    public void Set(ModPackage package, string featureId, bool enabled, Dictionary<string, string>? values = null)
     {
         // Nothing is recorded when the effective state already matches, defaults included, so
         // HasChanges stays false and Save writes nothing.
