@@ -23,8 +23,21 @@ public class JobTests
         Assert.Equal(game.Cue, state.DiscPath);
         Assert.Single(state.DiscChecks);
 
-        // The next start says it at once, from launcher.json's cache.
-        Assert.StartsWith("Ready", Open().StatusText.Text);
+        // The next start says it at once, from launcher.json's cache; cover art replaces the typed title.
+        string art = Path.Combine(AppContext.BaseDirectory, "art");
+        Directory.CreateDirectory(art);
+        new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize(16, 9)).Save(Path.Combine(art, "background.png"));
+        try
+        {
+            window = Open();
+            Assert.StartsWith("Ready", window.StatusText.Text);
+            Assert.True(window.BackgroundLayer.IsVisible);
+            Assert.False(window.TitleWordmark.IsVisible);
+        }
+        finally
+        {
+            Directory.Delete(art, recursive: true);
+        }
     }
 
     [AvaloniaFact]
@@ -114,6 +127,7 @@ public class JobTests
         Select(window.SmoothRateBox, "120");
         Select(window.CdSpeedBox, 8);
         window.FastBootToggle.IsChecked = true;
+        window.UnlockAllToggle.IsChecked = true;
         Click(window.SaveSettingsButton);
 
         var mods = ModState.Load(Path.Combine(game.Folder, "mods"));
@@ -121,7 +135,7 @@ public class JobTests
         Assert.Equal("16:9", mods.OptionValue(catalog.Find("lorvavex.enhancement.widescreen")!, "widescreen", "aspect"));
         Assert.Equal("120", mods.OptionValue(catalog.Find("lorvavex.enhancement.smooth-motion")!, "smooth-motion", "rate"));
         Assert.Contains("fast_boot = true", File.ReadAllText(game.Settings));
-        Assert.Equal(["Widescreen 16:9", "Smooth motion", "CD speed 8×"],
+        Assert.Equal(["Unlock all", "Widescreen 16:9", "Smooth motion"],
             window.ChipsPanel.Children.Select(c => ((TextBlock)((Border)c).Child!).Text));
     }
 
