@@ -14,10 +14,8 @@ public class JobTests
     public async Task Home_finds_the_game_hashes_the_guessed_disc_once_and_is_ready()
     {
         using var game = new TestGame();
-        // The hash ends on the UI thread, so the window says it's checking until it is shown.
-        var window = new MainWindow(null);
+        var window = Open();
         Assert.StartsWith("Checking the disc image…", window.StatusText.Text);
-        window.Show();
         await Until(() => window.StatusText.Text!.StartsWith("Ready"));
         Assert.Equal("Ready  ·  1440p  ·  no controller (keyboard)", window.StatusText.Text);
         Assert.True(window.TitleWordmark.IsVisible);

@@ -43,7 +43,8 @@ public sealed class TestGame : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Folder, relative))!);
             File.Copy(file, Path.Combine(Folder, relative));
         }
-        byte[] disc = WriteDisc(Bin, 20);
+        // Big enough (4.7 MB) that its hash can't end before the window has said it is checking.
+        byte[] disc = WriteDisc(Bin, 2000);
         File.WriteAllText(Cue, "FILE \"LORVAVEX Mayhem (Europe) (Track 1).bin\" BINARY\n  TRACK 01 MODE2/2352\n    INDEX 01 00:00:00\n");
         string toml = File.ReadAllText(Path.Combine(Folder, "game.toml"));
         toml = Regex.Replace(toml, @"track1_sizes = \[.*\]", $"track1_sizes = [{disc.Length}]");
