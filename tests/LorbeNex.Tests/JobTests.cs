@@ -199,7 +199,7 @@ public class JobTests
         Click(window.OpenInputIniButton);
         Click(window.NavLogs);
         await Until(() => File.Exists(log) && File.ReadAllLines(log).Length == 3);
-        Assert.Equal([game.Folder, Path.Combine(game.Folder, "input.ini"), Logs], File.ReadAllLines(log).Order());
+        Assert.Equal(new[] { game.Folder, Path.Combine(game.Folder, "input.ini"), Logs }.Order(), File.ReadAllLines(log).Order());
 
         File.Delete(Path.Combine(game.Folder, "keybinds.ini"));
         Click(window.OpenKeybindsButton);
