@@ -321,6 +321,7 @@ static class Program
 
 			// A catalog without fast-loading: saving CD speed must leave an old fast-loading entry as it was
 			string future = Path.Combine(copy, "future-mods");
+			Directory.CreateDirectory(future);
 			// The simulated catalog takes the bundled folder beside state.toml and copies every
 			// manifest except fast-loading's, matched by an ordinal prefix on the relative path.
 			string bundledCatalog = Path.Combine(Path.GetDirectoryName(statePath)!, "bundled");

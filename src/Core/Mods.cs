@@ -271,13 +271,20 @@ public static class LauncherMods
         var excluded = new HashSet<string>(StringComparer.Ordinal);
         try
         {
-            // A read failure ends the whole scan; ids collected before it are still returned.
+            // A file that fails to read is skipped, with the ids read from it before the failure;
+            // the files after it are still read.
             foreach (var file in Directory.EnumerateFiles(Path.GetDirectoryName(gameExe)!, "psx_mod_catalog_*.excluded.txt"))
-                foreach (var line in File.ReadLines(file))
+                try
                 {
-                    var id = line.Trim();
-                    // Lines are trimmed first, so an indented '#' also marks a comment.
-                    if (id.Length > 0 && id[0] != '#') excluded.Add(id);
+                    foreach (var line in File.ReadLines(file))
+                    {
+                        var id = line.Trim();
+                        // Lines are trimmed first, so an indented '#' also marks a comment.
+                        if (id.Length > 0 && id[0] != '#') excluded.Add(id);
+                    }
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
                 }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

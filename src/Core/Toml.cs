@@ -314,8 +314,10 @@ public static class Toml
             // The whole token is taken, so `2026-13-99` is one text.
             int start = _p;
             // The token stops at whitespace, a line end, a comma, ']', '}' or '#', which are what
-            // may follow a value on a line, in an array or in an inline table.
-            while (!Eof && Peek() != '\n' && Peek() != '\r' && Peek() != ' ' && Peek() != '\t' &&
+            // may follow a value on a line, in an array or in an inline table. The one space that
+            // may part a date from its time (`1979-05-27 07:32:00`) is taken into the token.
+            while (!Eof && Peek() != '\n' && Peek() != '\r' && Peek() != '\t' &&
+                   (Peek() != ' ' || (_p - start == 10 && _s[start + 4] == '-' && _s[start + 7] == '-' && char.IsAsciiDigit(Peek(1)))) &&
                    Peek() != ',' && Peek() != ']' && Peek() != '}' && Peek() != '#')
                 _p++;
             string raw = _s[start.._p];
@@ -428,10 +430,11 @@ public static class Toml
                 {
                     // \u takes 4 hex digits, \U takes 8.
                     int n = c == 'u' ? 4 : 8;
-                    // Fewer than n characters left, or any that are not hex, is an error rather
-                    // than a shorter escape.
+                    // Fewer than n characters left, any that are not hex, or a surrogate or a value
+                    // past U+10FFFF is an error rather than a shorter escape.
                     if (_p + n > _s.Length ||
-                        !int.TryParse(_s.AsSpan(_p, n), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code))
+                        !int.TryParse(_s.AsSpan(_p, n), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code) ||
+                        !Rune.IsValid(code))
                         throw Error("bad unicode escape");
                     sb.Append(char.ConvertFromUtf32(code));
                     _p += n;

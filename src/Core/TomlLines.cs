@@ -21,7 +21,6 @@ public sealed class TomlLines
     {
         Path = path;
         Exists = exists;
-        _original = text;
 
         // A single CRLF anywhere makes every line be written with CRLF.
         _newline = text.Contains("\r\n") ? "\r\n" : "\n";
@@ -33,6 +32,9 @@ public sealed class TomlLines
         // adding a blank line: "a = 1\n" splits to ["a = 1", ""], is kept as one line, and is
         // written back as "a = 1\n".
         if (_lines.Count > 0 && _lines[^1].Length == 0) _lines.RemoveAt(_lines.Count - 1);
+        // What was read, as Text writes it, so a byte order mark, a missing final line end or mixed
+        // line ends alone do not count as a change.
+        _original = Text;
 
         // A file that fails to parse still loads so it can be edited. SyntaxError holds the
         // message with its line number.
@@ -164,7 +166,7 @@ public sealed class TomlLines
 
         int sectionStart = header + 1;
         int sectionEnd = sectionStart;
-        while (sectionEnd < _lines.Count && !IsHeader(_lines[sectionEnd])) sectionEnd++;
+        while (sectionEnd < _lines.Count && !IsHeader(_lines[sectionEnd])) sectionEnd += LineSpan(sectionEnd);
         int insertAt = sectionEnd;
         while (insertAt > sectionStart && IsBlankOrComment(_lines[insertAt - 1])) insertAt--;
         _lines.Insert(insertAt, line2);
@@ -222,9 +224,14 @@ public sealed class TomlLines
         {
             string trimmed = _lines[i].TrimStart();
             if (trimmed.StartsWith('[') && HeaderName(trimmed) == section) return i;
+            i += LineSpan(i) - 1;
         }
         return -1;
     }
+
+    /// <summary>How many lines the line at <paramref name="line"/> spans: all of a key's value, so a
+    /// continuation line that opens a nested array is never taken for a header; else 1.</summary>
+    private int LineSpan(int line) => KeyEnd(_lines[line], out _) is int eq and >= 0 ? ValueLineCount(line, eq + 1) : 1;
 
     private static bool IsHeader(string line) => line.TrimStart().StartsWith('[');
 

@@ -34,6 +34,12 @@ public class RuleTests : IDisposable
         Assert.Equal("# top\r\n[video]\r\nvsync = \"immediate\"  # mine\r\nlist = [3]\r\nscanlines = true\r\n\r\n[audio]\r\nfrequency = 48000\r\n\r\n[controller]\r\nmultitap = true\r\n",
             File.ReadAllText(path));
         Assert.Equal("immediate", TomlLines.Load(path, "").GetString("video", "vsync"));
+
+        // A nested array's continuation lines are values, not headers, even one that reads like [audio].
+        var nested = TomlLines.Load(Write("nested.toml", "[video]\npresets = [\n  [\"audio\"],\n  [1, 2],\n]\n\n[audio]\nspu_hq = true\n"), "");
+        nested.Set("video", "vsync", "\"on\"");
+        nested.Set("audio", "frequency", "48000");
+        Assert.Equal("[video]\npresets = [\n  [\"audio\"],\n  [1, 2],\n]\nvsync = \"on\"\n\n[audio]\nspu_hq = true\nfrequency = 48000\n", nested.Text);
     }
 
     [Theory]
